@@ -140,12 +140,12 @@ public class GameManager
         shu.AddGeneral(new General("劉備",   shu.Name, combatBonus: 60, politics: 88));
 
         // --- 領地 ---
-        Territories.Add(new Territory("許昌", wei.Name, agriculture: 80, commerce: 90, troops: 5000, col: 1.00, terrainName: "平地"));
-        Territories.Add(new Territory("鄴",   wei.Name, agriculture: 70, commerce: 75, troops: 4000, col: 1.05, terrainName: "河川"));
-        Territories.Add(new Territory("建業", wu.Name,  agriculture: 75, commerce: 85, troops: 4500, col: 1.00, terrainName: "平地"));
-        Territories.Add(new Territory("江夏", wu.Name,  agriculture: 65, commerce: 70, troops: 3500, col: 1.00, terrainName: "平地"));
-        Territories.Add(new Territory("成都", shu.Name, agriculture: 85, commerce: 70, troops: 4000, col: 1.15, terrainName: "盆地"));
-        Territories.Add(new Territory("漢中", shu.Name, agriculture: 60, commerce: 55, troops: 3000, col: 1.30, terrainName: "山岳要害"));
+        Territories.Add(new Territory("許昌", wei.Name, agriculture: 80, commerce: 90, troops: 5000, terrainDefense: 1.00, terrainName: "平地"));
+        Territories.Add(new Territory("鄴",   wei.Name, agriculture: 70, commerce: 75, troops: 4000, terrainDefense: 1.05, terrainName: "河川"));
+        Territories.Add(new Territory("建業", wu.Name,  agriculture: 75, commerce: 85, troops: 4500, terrainDefense: 1.00, terrainName: "平地"));
+        Territories.Add(new Territory("江夏", wu.Name,  agriculture: 65, commerce: 70, troops: 3500, terrainDefense: 1.00, terrainName: "平地"));
+        Territories.Add(new Territory("成都", shu.Name, agriculture: 85, commerce: 70, troops: 4000, terrainDefense: 1.15, terrainName: "盆地"));
+        Territories.Add(new Territory("漢中", shu.Name, agriculture: 60, commerce: 55, troops: 3000, terrainDefense: 1.30, terrainName: "山岳要害"));
 
         // --- 各勢力の武将を太守に任命 (商業の高い領地から政治重視、残りは武勇重視) ---
         AssignInitialGovernors();
