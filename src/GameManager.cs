@@ -342,6 +342,7 @@ public class GameManager
             }
         }
 
+        PrintRoundSummary();
     }
 
     /// <summary>
