@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text.Json;
 using Xunit;
 
 // The tests share the current directory (res://) and GODOT_USER_DIR (user://).
@@ -29,4 +30,24 @@ public abstract class GameTest : IDisposable
             start.Run(line);
         return start;
     }
+
+    /// <summary>Writes user://savegame.json as the game would, for states that take long to reach by play.</summary>
+    protected void WriteSave(int turnNumber, object[] factions, params object[] territories) =>
+        File.WriteAllText(Path.Combine(UserDir, "savegame.json"), JsonSerializer.Serialize(new
+        {
+            version = SaveSystem.CurrentVersion,
+            turnNumber,
+            playerFactionName = "蜀",
+            factions,
+            territories,
+        }));
+
+    protected static object SaveFaction(string name, int gold, params object[] generals) =>
+        new { name, gold, food = 500, generals };
+
+    protected static object SaveGeneral(string name, int combatBonus, int politics) =>
+        new { name, combatBonus, politics };
+
+    protected static object SaveTerritory(string name, string owner, int troops, string governorName = null) =>
+        new { name, owner, agriculture = 50, commerce = 50, troops, terrainDefense = 1.0, terrainName = "平地", governorName };
 }
