@@ -4,6 +4,7 @@
 using System;
 using System.Globalization;
 using System.Text;
+using System.Text.RegularExpressions;
 using Godot;
 
 var start = new Start();
@@ -73,7 +74,7 @@ public class Start
             Tree.ProcessFrame(FrameSeconds);
     }
 
-    /// <summary>The text of the visible labels, the visible textures and the playing streams.</summary>
+    /// <summary>The text of the visible labels (BBCode tags left out), the visible textures and the playing streams.</summary>
     public string Screen()
     {
         var sb = new StringBuilder("==== 画面 ====\n");
@@ -84,7 +85,7 @@ public class Start
             if (node is Label label && label.Text.Length > 0)
                 sb.Append(label.Text.TrimEnd('\n')).Append('\n');
             else if (node is RichTextLabel rich && rich.Text.Length > 0)
-                sb.Append(rich.Text.TrimEnd('\n')).Append('\n');
+                sb.Append(Regex.Replace(rich.Text, @"\[/?[a-z_]+(=[^\]]*)?\]", "").TrimEnd('\n')).Append('\n');
             else if (node is TextureRect rect && rect.Texture != null)
                 sb.Append("[画像] ").Append(rect.Texture.ResourcePath).Append('\n');
             else if (node is AudioStreamPlayer player && player.Playing && player.Stream != null)

@@ -91,17 +91,14 @@ namespace Godot
         public Vector2 AsVector2() => (Vector2)Obj;
         public string AsString() => Obj?.ToString() ?? "";
 
-        public static implicit operator Variant(bool value) => new Variant(value);
         public static implicit operator Variant(int value) => new Variant(value);
         public static implicit operator Variant(long value) => new Variant(value);
         public static implicit operator Variant(float value) => new Variant(value);
-        public static implicit operator Variant(double value) => new Variant(value);
         public static implicit operator Variant(string value) => new Variant(value);
         public static implicit operator Variant(GodotObject value) => new Variant(value);
         public static implicit operator Variant(Vector2 value) => new Variant(value);
         public static implicit operator Variant(Vector2[] value) => new Variant(value);
         public static implicit operator Variant(Color value) => new Variant(value);
-        public static implicit operator Variant(Collections.Array value) => new Variant(value);
     }
 
     /// <summary>A method to call later, with Variant arguments converted to its parameters.</summary>
@@ -131,21 +128,19 @@ namespace Godot
     public enum Error
     {
         Ok,
-        Failed,
         FileNotFound,
         FileCantOpen,
     }
 
     public enum PropertyHint
     {
-        None,
         Range,
     }
 
     [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]
     public class ExportAttribute : Attribute
     {
-        public ExportAttribute(PropertyHint hint = PropertyHint.None, string hintString = "")
+        public ExportAttribute(PropertyHint hint, string hintString)
         {
         }
     }

@@ -179,8 +179,6 @@ namespace Godot
 
         public enum MouseFilterEnum
         {
-            Stop,
-            Pass,
             Ignore,
         }
 
@@ -217,7 +215,6 @@ namespace Godot
 
     public enum HorizontalAlignment
     {
-        Left,
         Center,
     }
 
@@ -225,7 +222,6 @@ namespace Godot
     {
         public enum AutowrapMode
         {
-            Off,
             WordSmart,
         }
     }
@@ -263,7 +259,6 @@ namespace Godot
 
         public enum ExpandModeEnum
         {
-            KeepSize,
             IgnoreSize,
         }
 
@@ -323,7 +318,6 @@ namespace Godot
 
     public enum Key
     {
-        None,
         Enter,
         KpEnter,
         Space,
@@ -337,9 +331,6 @@ namespace Godot
 
     public enum MouseButton
     {
-        None,
-        Left,
-        Right,
-        Middle,
+        Left = 1,
     }
 }

@@ -107,7 +107,6 @@ namespace Godot
     {
         public enum CacheMode
         {
-            Ignore,
             Reuse,
         }
 

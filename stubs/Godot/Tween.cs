@@ -12,7 +12,6 @@ namespace Godot
     {
         public enum TransitionType
         {
-            Linear,
             Sine,
             Cubic,
             Back,
