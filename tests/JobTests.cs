@@ -147,7 +147,7 @@ public class JobTests : GameTest
         Assert.DoesNotContain(TitleMusic, screen);
 
         start.Run("Enter");
-        Assert.Contains("三国志ミニ", start.Screen());
+        Assert.Contains("ご清覧ありがとうございました", start.Screen());
         Assert.Contains(EndMusic, start.Screen());
 
         start.Run("Space");
