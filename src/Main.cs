@@ -446,9 +446,9 @@ public partial class Main : Node2D
 
 	private void HandlePlayingInput(InputEventKey key)
 	{
-		// While an ending is pending, every key except confirm is ignored. This stops commands
-		// after the game is decided.
-		if (_endPending)
+		// While an ending is pending or fading out to the result, every key except confirm is
+		// ignored. This stops commands after the game is decided.
+		if (_endPending || _fadeOverlay?.Visible == true)
 		{
 			// 決着台詞の待ちを飛ばす
 			if (IsConfirmKey(key.Keycode))

@@ -140,7 +140,9 @@ public class JobTests : GameTest
         Assert.Contains("天下統一を成し遂げた！", screen);
         Assert.Contains("【天下統一】", screen);
 
-        start.Run("wait 3.3");
+        // 0 and 5 during the fade-out to the result run no command: the round stays 4.
+        foreach (string line in new[] { "wait 2.9", "0", "5", "wait 1" })
+            start.Run(line);
         screen = start.Screen();
         Assert.Contains("統一まで 4 ラウンド", screen);
         Assert.Contains(EndMusic, screen);
