@@ -4,7 +4,7 @@ using System.Linq;
 using Godot;
 
 /// <summary>
-/// ⑥-4b(C#化): Province Map Pro（GDScript製アドオン）との連携を一手に担うブリッジ。
+/// Province Map Pro（GDScript製アドオン）との連携を一手に担うブリッジ。
 ///
 /// アドオンの Region リソースは不透明な GodotObject として扱い、プロパティの読み書きと
 /// メソッド呼び出し（get_layer_by_name / set_property / force_redraw など）だけで操作する。

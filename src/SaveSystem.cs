@@ -4,7 +4,7 @@ using System.Text.Json;
 using Godot;
 
 /// <summary>
-/// ⑦: セーブ / ロード。
+/// セーブ / ロード。
 ///
 /// ゲーム状態を独立した生データクラスに落としてから user://savegame.json に JSON で保存し、
 /// ロード時は勢力・武将・領土を組み立て直して GameManager に渡す。
