@@ -412,9 +412,8 @@ public class GameManager
     /// </summary>
     public void DevelopAgriculture(Territory t)
     {
-        // The cost passed is TroopsPerFood, which is 100 gold and matches the logged 資金-100.
-        // Nothing changes if gold is short.
-        if (!TrySpend(t, TroopsPerFood, "農業開発")) return;
+        // 100 gold, matching the logged 資金-100. Nothing changes if gold is short.
+        if (!TrySpend(t, 100, "農業開発")) return;
 
         int gain = DevelopGain(t);
         bool crit = RollDomesticCrit(t.Governor);
@@ -445,7 +444,7 @@ public class GameManager
     public void DevelopCommerce(Territory t)
     {
         // Same 100-gold cost and same gain rule as agriculture development.
-        if (!TrySpend(t, TroopsPerFood, "商業開発")) return;
+        if (!TrySpend(t, 100, "商業開発")) return;
 
         int gain = DevelopGain(t);
         bool crit = RollDomesticCrit(t.Governor);
@@ -478,8 +477,8 @@ public class GameManager
 
         bool crit = RollDomesticCrit(t.Governor);
         int gain = crit
-            ? (int)Math.Round(200.0)// 徴兵+200 = 通常購入の2倍
-            : TroopsPerFood;  // 徴兵+100
+            ? 200 // 徴兵+200 = 通常購入の2倍
+            : 100;  // 徴兵+100
 
         t.Troops += gain;
 
@@ -508,7 +507,7 @@ public class GameManager
         while (f.Gold >= 50)
         {
             f.Gold -= 50;
-            t.Troops += TroopsPerFood;
+            t.Troops += 100;
             plain++;
         }
         if (plain == 0) return; // 手持ち資金ではそもそも徴兵できない
@@ -518,7 +517,7 @@ public class GameManager
         if (RollDomesticCrit(t.Governor))
         {
             int baseBonus = plain * 100; // 通常徴兵分
-            int critBonus = (int)Math.Round(baseBonus * 1.0); // 会心「+1×通常徴兵分」
+            int critBonus = baseBonus; // 会心「+1×通常徴兵分」
             t.Troops += critBonus;
             Log($"[会心] {t.Governor.Name} の号令に兵が殺到！ "
                 + $"{t.Name} 兵数 {troopsBefore}→{t.Troops} "
@@ -773,7 +772,7 @@ public class GameManager
 
         // Farming is preferred only when gold covers the 100 cost, so DevelopAgriculture will not
         // fail for lack of funds.
-        if (foodIsTight && f.Gold >= TroopsPerFood)
+        if (foodIsTight && f.Gold >= 100)
         {
             Territory farm = GetLowestAgricultureTerritory(f);
             if (farm != null)
