@@ -645,14 +645,13 @@ public class GameManager
             string oldOwner = to.Owner;
             // 勝利損害: 元の出陣兵数 × (0.5 × 守備側実効戦力 ÷ 攻撃側実効戦力)
             // 後、合計10%の固定保証
-            int normalLoss = (int)Math.Round(
+            int survivors = (int)Math.Round(
                 committedTroops * (1.0 - 0.5 * (defPower / atkPower)));
             // A floor of 10% of the committed troops, and at least 1, so a won territory is never
             // empty.
-            int minLoss = (int)Math.Round(committedTroops * 0.1);
-            if (normalLoss < minLoss) normalLoss = minLoss;
-            if (normalLoss < 1) normalLoss = 1;
-            int survivors = normalLoss;
+            int minSurvivors = (int)Math.Round(committedTroops * 0.1);
+            if (survivors < minSurvivors) survivors = minSurvivors;
+            if (survivors < 1) survivors = 1;
 
             // 守備側太守は退き、待機に戻る
             General displaced = to.Governor;
@@ -793,18 +792,18 @@ public class GameManager
         foreach (Territory a in Territories)
         {
             if (a.Owner != f.Name) continue;
-            // The 40% value only gates the attack: the territory needs at least 2500 troops. The
-            // remaining 60% is what gets forecast and sent. From 4000 troops, 2400 go out.
-            int commit = a.Troops * 4 / 10;
-            int remain = a.Troops - commit;
-            if (remain < 1 || commit < 1000) continue;
+            // The 40% garrison stays home and gates the attack: the territory needs at least 2500
+            // troops. The other 60% is what gets forecast and sent. From 4000 troops, 2400 go out.
+            int garrison = a.Troops * 4 / 10;
+            int sent = a.Troops - garrison;
+            if (sent < 1 || garrison < 1000) continue;
 
             foreach (Territory d in Territories)
             {
                 if (d.Owner == f.Name) continue;
 
                 // 本番の戦闘と同じ計算(領地状態には触らない)
-                ForecastBattle(a, d, remain, out double atkPow, out double defPow);
+                ForecastBattle(a, d, sent, out double atkPow, out double defPow);
 
                 // 「攻撃力 > 防御力 × 1.15 = 十分優位」
                 if (atkPow <= defPow * 1.15) continue;
@@ -817,7 +816,7 @@ public class GameManager
                     bestRatio = ratio;
                     bestFrom = a;
                     bestTo = d;
-                    bestCommit = remain;
+                    bestCommit = sent;
                 }
             }
         }
