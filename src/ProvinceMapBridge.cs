@@ -54,22 +54,22 @@ public static class ProvinceMapBridge
         //       南は x 小→territory 4（江夏）、x 大→territory 5（建業）
         var byX = stats.OrderBy(it => it.C.X).ToList();
         // Only the two regions with the smallest centroid x count as west; after sorting by y,
-        // index 0 is the northern one. With 6 regions this always leaves exactly four for pair2.
-        var pair1 = byX.Take(2).OrderBy(it => it.C.Y).ToList();
-        var pair2 = byX.Skip(2).OrderBy(it => it.C.Y).ToList();
+        // index 0 is the northern one. With 6 regions this always leaves exactly four for east.
+        var west = byX.Take(2).OrderBy(it => it.C.Y).ToList();
+        var east = byX.Skip(2).OrderBy(it => it.C.Y).ToList();
 
         // The north/south split is by y rank only, so a region far east but slightly higher can
         // land in the north pair. Each pair is then re-sorted by x to choose west versus east.
-        var northSorted = pair2.Take(2).OrderBy(it => it.C.X).ToList();
-        var southSorted = pair2.Skip(2).OrderBy(it => it.C.X).ToList();
+        var northSorted = east.Take(2).OrderBy(it => it.C.X).ToList();
+        var southSorted = east.Skip(2).OrderBy(it => it.C.X).ToList();
 
         // Each territory number 0..5 is used exactly once, so every region receives a distinct
         // territory as long as the count check above passed.
         var assignments = new List<(GodotObject Region, Vector2 C, int Territory)>
         {
-            (pair1[0].Region, pair1[0].C, 0),
+            (west[0].Region, west[0].C, 0),
 
-            (pair1[1].Region, pair1[1].C, 3),
+            (west[1].Region, west[1].C, 3),
             (northSorted[0].Region, northSorted[0].C, 1),
             (northSorted[1].Region, northSorted[1].C, 2),
             (  southSorted[0].Region,   southSorted[0].C, 4),
